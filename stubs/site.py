@@ -5,7 +5,7 @@
 # site in <temp>/oblevex-site/www from real files (the stand-in game built from game.cs, three versions of
 # the pck, the base package ZIP, an MCPATCH1 patch chain and updates/manifest.json with every hash and size
 # computed), then serves it over HTTPS on 127.0.0.1:443 in the background and returns once it listens.
-import hashlib, http.server, io, json, os, random, shutil, ssl, struct, subprocess, sys, tempfile, zipfile
+import hashlib, http.server, io, json, os, random, shutil, ssl, struct, subprocess, sys, tempfile, time, zipfile
 from functools import partial
 
 HOSTS = ("game-site.example", "game-mirror.example")
@@ -24,7 +24,8 @@ def setup_hosts():
 def setup_certificate():
     cert, key, trusted = os.path.join(ROOT, "site.crt"), os.path.join(ROOT, "site.key"), "/usr/local/share/ca-certificates/oblevex-site-stand-in.crt"
     if not os.path.exists(cert) or not os.path.exists(key):
-        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=" + HOSTS[0],
+        # Mono's store files certificates by subject, so each new one gets a subject of its own.
+        subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=%s/O=site stand-in %d" % (HOSTS[0], time.time()),
                         "-addext", "subjectAltName=" + ",".join("DNS:" + h for h in HOSTS), "-keyout", key, "-out", cert], check=True, capture_output=True)
     if not os.path.exists(trusted) or open(trusted, "rb").read() != open(cert, "rb").read():
         shutil.copyfile(cert, trusted)
