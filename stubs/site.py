@@ -22,13 +22,12 @@ def setup_hosts():
 
 
 def setup_certificate():
-    cert, key, trusted = os.path.join(ROOT, "site.crt"), os.path.join(ROOT, "site.key"), "/usr/local/share/ca-certificates/oblevex-site-stand-in.crt"
+    # Kept beside the machine's trust store, so a stand-in still serving from an earlier start has the trusted one.
+    cert, key = "/usr/local/share/ca-certificates/oblevex-site-stand-in.crt", "/etc/ssl/private/oblevex-site-stand-in.key"
     if not os.path.exists(cert) or not os.path.exists(key):
         # Mono's store files certificates by subject, so each new one gets a subject of its own.
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=%s/O=site stand-in %d" % (HOSTS[0], time.time()),
                         "-addext", "subjectAltName=" + ",".join("DNS:" + h for h in HOSTS), "-keyout", key, "-out", cert], check=True, capture_output=True)
-    if not os.path.exists(trusted) or open(trusted, "rb").read() != open(cert, "rb").read():
-        shutil.copyfile(cert, trusted)
         subprocess.run(["update-ca-certificates"], check=True, capture_output=True)
     return cert, key
 
