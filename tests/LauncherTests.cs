@@ -96,11 +96,13 @@ public class LauncherTests {
         Reset(); Manifest m = Read(); string zip = Package(m), other = Path.Combine(Data, "outro.zip");
         using (var w = new Window()) {
             w.Status();
-            // A package whose hash is the manifest's but holds an entry with a folder part.
-            File.Delete(other);
-            using (ZipArchive a = ZipFile.Open(other, ZipArchiveMode.Create)) using (var s = new StreamWriter(a.CreateEntry("pasta/libik.dll").Open())) s.Write("x");
-            var fake = new Manifest { baseZipSha = Sha(other), baseZipSize = new FileInfo(other).Length };
-            Assert.Equal("Conteudo inesperado no ZIP.", Assert.Throws<Exception>(() => Call(w.Form, "Extract", other, fake)).Message);
+            // Packages whose hash is the manifest's but hold an entry with a folder part, or one entry twice.
+            foreach (string[] entries in new[] { new[] { "pasta/libik.dll" }, new[] { "libik.dll", "libik.dll" } }) {
+                File.Delete(other);
+                using (ZipArchive a = ZipFile.Open(other, ZipArchiveMode.Create)) foreach (string e in entries) using (var s = new StreamWriter(a.CreateEntry(e).Open())) s.Write("x");
+                var fake = new Manifest { baseZipSha = Sha(other), baseZipSize = new FileInfo(other).Length };
+                Assert.Equal("Conteudo inesperado no ZIP.", Assert.Throws<Exception>(() => Call(w.Form, "Extract", other, fake)).Message);
+            }
             w.Run("import", other);
             Assert.Equal("Arquivo nao confere com a versao oficial: outro.zip", w.Status());
             Assert.False(Directory.Exists(Game));
