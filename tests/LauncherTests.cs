@@ -42,11 +42,11 @@ public class LauncherTests {
         }
     }
 
-    // One UI thread for the run, as Mono's Windows Forms keeps one; each window is made and shown on it.
+    // One UI thread for the run (Mono's Windows Forms hangs on a second one); each window is made and shown on it.
     static readonly Control Ui = StartUi();
     static Control StartUi() {
         Control c = null; var started = new ManualResetEvent(false);
-        var t = new Thread(() => { c = new Control(); c.CreateControl(); IntPtr h = c.Handle; started.Set(); Application.Run(); }) { IsBackground = true };
+        var t = new Thread(() => { c = new Control(); IntPtr handle = c.Handle; started.Set(); Application.Run(); }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA); t.Start(); started.WaitOne(); return c;
     }
     sealed class Window : IDisposable {
