@@ -5,7 +5,7 @@
 # site in <temp>/oblevex-site/www from real files (the stand-in game built from game.cs, three versions of
 # the pck, the base package ZIP, an MCPATCH1 patch chain and updates/manifest.json with every hash and size
 # computed), then serves it over HTTPS on 127.0.0.1:443 in the background and returns once it listens.
-import hashlib, http.server, io, json, os, random, shutil, ssl, struct, subprocess, sys, tempfile, time, zipfile
+import hashlib, http.server, io, json, os, random, shutil, ssl, struct, subprocess, tempfile, time, zipfile
 from functools import partial
 
 HOSTS = ("game-site.example", "game-mirror.example")
