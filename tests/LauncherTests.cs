@@ -7,7 +7,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -29,7 +28,7 @@ public class LauncherTests {
     static string Game { get { return (string)Get(null, "Game"); } }
     static string Pck { get { return Path.Combine(Game, "O Resgate dos Oblevex.pck"); } }
     static Manifest Read() { return (Manifest)Call(null, "ReadManifest"); }
-    static string Sha(string p) { using (var h = SHA256.Create()) return BitConverter.ToString(h.ComputeHash(File.ReadAllBytes(p))).Replace("-", "").ToLowerInvariant(); }
+    static string Sha(string p) { return (string)Call(null, "Hash", p); }
     static string Package(Manifest m) {
         string zip = Path.Combine(Data, "baixado.zip");
         using (var c = new WebClient()) c.DownloadFile(m.baseDirect, zip);
@@ -65,11 +64,11 @@ public class LauncherTests {
         }
         public void Dispose() { On(() => { Form.Close(); return null; }); }
     }
-    static void InstallBase() { ZipFile.ExtractToDirectory(Package(Read()), Game); }
+    static Manifest InstallBase() { Manifest m = Read(); ZipFile.ExtractToDirectory(Package(m), Game); return m; }
 
     [Fact]
     public void CheckBringsInstalledBaseToTargetThroughPatchChain() {
-        Reset(); InstallBase(); Manifest m = Read();
+        Reset(); Manifest m = InstallBase();
         Assert.Equal(m.basePckSha, Sha(Pck));
         using (var w = new Window()) {
             Assert.Equal(Ready, w.Status());
@@ -116,19 +115,18 @@ public class LauncherTests {
 
     [Fact]
     public void PlayStartsTheUpdatedGameInJogo() {
-        Reset(); InstallBase(); string log = Path.Combine(Game, "jogo-stand-in.log");
+        Reset(); Manifest m = InstallBase(); string log = Path.Combine(Game, "jogo-stand-in.log");
         using (var w = new Window()) {
             Assert.Equal(Ready, w.Status());
             w.On(() => { ((Button)Get(w.Form, "play")).PerformClick(); return null; });
             for (int i = 0; i < 300 && !(File.Exists(log) && new FileInfo(log).Length > 0); i++) Thread.Sleep(100);
         }
-        Assert.Contains("pasta: " + Game + "; pck: " + Read().targetPckSha, File.ReadAllText(log));
+        Assert.Contains("pasta: " + Game + "; pck: " + m.targetPckSha, File.ReadAllText(log));
     }
 
     [Fact]
     public void TestManifestReadsVersion() { Assert.Equal(0, Exe("--test-manifest")); }
 
-    // old is 0..99; the patch copies old[10..50), adds 3 literal bytes, then copies old[0..10).
     static byte[] Patch(long size, params object[] ops) {
         var s = new MemoryStream(); var b = new BinaryWriter(s);
         b.Write(System.Text.Encoding.ASCII.GetBytes("MCPATCH1")); b.Write(size);
@@ -137,6 +135,7 @@ public class LauncherTests {
     }
     [Fact]
     public void TestPatchRebuildsTargetFromCopiesAndLiterals() {
+        // old is 0..99; the patch copies old[10..50), adds 3 literal bytes, then copies old[0..10).
         Directory.CreateDirectory(Data);
         string old = Path.Combine(Data, "old"), patch = Path.Combine(Data, "patch"), output = Path.Combine(Data, "out"), target = Path.Combine(Data, "target");
         byte[] o = new byte[100]; for (int i = 0; i < o.Length; i++) o[i] = (byte)i; File.WriteAllBytes(old, o);
@@ -151,7 +150,7 @@ public class LauncherTests {
         Directory.CreateDirectory(Data);
         string old = Path.Combine(Data, "old"), patch = Path.Combine(Data, "patch"), output = Path.Combine(Data, "out");
         File.WriteAllBytes(old, new byte[100]);
-        string zeros; using (var h = SHA256.Create()) zeros = BitConverter.ToString(h.ComputeHash(new byte[20])).Replace("-", "").ToLowerInvariant();
+        File.WriteAllBytes(output, new byte[20]); string zeros = Sha(output);
         File.WriteAllBytes(patch, Patch(20, 0, 90L, 20L, 255));
         Assert.Equal(1, Exe("--test-patch", old, patch, output, zeros, "20"));
         File.WriteAllBytes(patch, Patch(20, 0, 0L, 20L, 255, 7));
