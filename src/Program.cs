@@ -32,7 +32,7 @@ class Manifest {
     public Patch[] patches { get; set; }
 }
 
-// Barra con relleno degradado cian que se mueve suave, indeterminada si la Style es Marquee.
+// A bar with a cyan gradient fill that moves smoothly, indeterminate when Style is Marquee.
 class ArtProgress : ProgressBar {
     private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
     private int phase;
@@ -64,8 +64,8 @@ class ArtProgress : ProgressBar {
     }
 }
 
-// Botón de imagen recortada con hover/press/disabled reales. La forma poligonal se aplica
-// por separado con Shape().
+// A button drawn from a crop of the art, with real hover, pressed and disabled states. The
+// polygon shape is applied separately with Shape().
 class ImageAction : Button {
     public Image Art;
     public Rectangle Crop;
