@@ -1,13 +1,7 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 class Patch {
     public string from { get; set; }
