@@ -239,10 +239,10 @@ internal class Launcher : Form {
             if (mode == "install" && !Installed() && manifest != null && MessageBox.Show("O download automatico nao foi concluido. Baixe o ZIP no navegador e use IMPORTAR ZIP.\n\n" + ex.Message, "Oblevex", MessageBoxButtons.OK, MessageBoxIcon.Information) == DialogResult.OK) Process.Start(manifest.baseUrl);
         } finally { SetBusy(false); }
     }
-    Button Btn(string t, int x, int y, int w, Color bg) { Button b = new Button { Text = t, Location = new Point(x, y), Size = new Size(w, 48), BackColor = bg, ForeColor = bg == Color.FromArgb(255, 177, 42) ? Color.FromArgb(20, 18, 12) : Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 11, FontStyle.Bold), Cursor = System.Windows.Forms.Cursors.Hand }; b.FlatAppearance.BorderSize = 0; Controls.Add(b); return b; }
+    Button Btn(string t, int x, int y, int w, Color bg) { Button b = new Button { Text = t, Location = new Point(x, y), Size = new Size(w, 48), BackColor = bg, ForeColor = bg == Color.FromArgb(255, 177, 42) ? Color.FromArgb(20, 18, 12) : Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 11, FontStyle.Bold), Cursor = Cursors.Hand }; b.FlatAppearance.BorderSize = 0; Controls.Add(b); return b; }
     Label TextLabel(string t, int x, int y, int w, int h, float f, Color c, FontStyle s = FontStyle.Regular) { Label l = new Label { Text = t, Location = new Point(x, y), Size = new Size(w, h), Font = new Font("Segoe UI", f, s), ForeColor = c }; Controls.Add(l); return l; }
     Button ArtCrop(string caption, int x, int y, int w, int h) {
-        ImageAction b = new ImageAction { Text = caption, AccessibleName = caption, Location = new Point(x, y), Size = new Size(w, h), Cursor = System.Windows.Forms.Cursors.Hand, Art = BackgroundImage, UseArt = true, Accent = Color.White };
+        ImageAction b = new ImageAction { Text = caption, AccessibleName = caption, Location = new Point(x, y), Size = new Size(w, h), Cursor = Cursors.Hand, Art = BackgroundImage, UseArt = true, Accent = Color.White };
         // Crop equals the button's own bounds on the form, so it lines up with the art behind it.
         b.Crop = new Rectangle(x, y, w, h); Controls.Add(b); b.BringToFront(); return b;
     }
@@ -267,7 +267,7 @@ internal class Launcher : Form {
             // The settings dialog closes before the file dialog opens.
             d.Controls.Add(importAction); importAction.Click += delegate { d.Close(); using (OpenFileDialog o = new OpenFileDialog { Filter = "Pacote do beta (*.zip)|*.zip", Title = "Selecione o ZIP do Oblevex" }) if (o.ShowDialog(this) == DialogResult.OK) Run("import", o.FileName); };
             Button folder = new Button { Text = "Abrir pasta de instalação", Location = new Point(20, 112), Size = new Size(365, 42), FlatStyle = FlatStyle.Flat };
-            d.Controls.Add(folder); folder.Click += delegate { Directory.CreateDirectory(Home); System.Diagnostics.Process.Start("explorer.exe", Home); };
+            d.Controls.Add(folder); folder.Click += delegate { Directory.CreateDirectory(Home); Process.Start("explorer.exe", Home); };
             d.ShowDialog(this);
         }
     }
