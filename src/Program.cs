@@ -28,7 +28,7 @@ class Manifest {
 
 // A bar with a cyan gradient fill that moves smoothly, indeterminate when Style is Marquee.
 class ArtProgress : ProgressBar {
-    private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+    private Timer timer = new Timer();
     private int phase;
     public ArtProgress() {
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
